@@ -114,7 +114,7 @@ namespace BigQueryConnector
             }
             else
             {
-                return qlikQuery.ToLower().Split(new string[] { "await" }, StringSplitOptions.None).Last().Trim();
+                return qlikQuery.Substring(qlikQuery.ToLower().LastIndexOf("await") + "await".Length).Trim();
             }
         }
 
@@ -132,7 +132,7 @@ namespace BigQueryConnector
             }
             else
             {
-                return qlikQuery.ToLower().Split(new string[] { "delete" }, StringSplitOptions.None).Last().Trim();
+                return qlikQuery.Substring(qlikQuery.ToLower().LastIndexOf("delete") + "delete".Length).Trim();
             }
         }
 
@@ -150,7 +150,7 @@ namespace BigQueryConnector
             }
             else
             {
-                return qlikQuery.ToLower().Split(new string[] { "finish" }, StringSplitOptions.None).Last().Trim();
+                return qlikQuery.Substring(qlikQuery.ToLower().LastIndexOf("finish") + "finish".Length).Trim();
             }
 
         }
@@ -167,7 +167,7 @@ namespace BigQueryConnector
             int numberOffiles = Directory.GetFiles(serverPath, "*.csv", System.IO.SearchOption.TopDirectoryOnly).Length;
             int numberOffilesSlotWaitLimit = 0;
 
-            while (numberOffiles > numberOfFileSlots)
+            while (numberOffiles >= numberOfFileSlots)
             {
                 numberOffilesSlotWaitLimit += 1;
                 QlikHelper.QlikDebug(String.Format("Waiting for a free slot, Currently found {0} files, number of slots {1}", numberOffiles, numberOfFileSlots));

@@ -7,7 +7,6 @@ using Microsoft.SqlServer.Server;
 using QlikView.Qvx.QvxLibrary;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Bigquery.v2.Data;
-using Google.Apis.CloudResourceManager.v1.Data;
 using Google.Cloud.Storage.V1;
 using Google.Apis.Storage.v1.Data;
 

@@ -8,7 +8,6 @@ using Google.Apis.Auth.OAuth2;
 using System.Linq;
 using System.Reflection;
 using Google.Apis.Bigquery.v2.Data;
-using Google.Apis.CloudResourceManager.v1.Data;
 using Google.Cloud.Storage.V1;
 using Google.Apis.Storage.v1.Data;
 using System.IO.Ports;
@@ -191,6 +190,17 @@ namespace BigQueryConnector
             CSV,
             DIRECT
         }
+
+        /// <summary>
+        /// Indexes of the CSV file table's fields, in the order of its field list.
+        /// </summary>
+        internal enum FilesFields
+        {
+            ServerPath,
+            QlikPath,
+            FileName,
+            QueryUniqueID
+        }
     
 
         /// <summary>
@@ -222,7 +232,7 @@ namespace BigQueryConnector
             string connectorName = BigQueryConnectorHelper.GetMParameterValue(this, "userID");
             string cacheProjectID = BigQueryConnectorHelper.GetMParameterValue(this, "project");
 
-            string qlikQueryOptions = BigQueryConnectorHelper.GetOptionsFromQuery(qlikQuery);
+            Dictionary<string, string> qlikQueryOptions = BigQueryConnectorHelper.GetOptionsFromQuery(qlikQuery);
 
             // queryID depends only on the query text, while queryId adds a timestamp. The CSV
             // folder uses queryID and the bucket prefix uses queryId. For example,
@@ -337,7 +347,7 @@ namespace BigQueryConnector
         {
             List<Google.Apis.Storage.v1.Data.Object> storageObjects = new List<Google.Apis.Storage.v1.Data.Object>();
             // Objects are listed only after a successful export. Otherwise the list stays empty.
-            using (StorageClient storageClient = StorageClient.Create(googleCrednetials)) 
+            using (StorageClient storageClient = GoogleHelper.CreateStorageClient(googleCrednetials)) 
             {
                 if (bigQueryOperationSuccess)
                 {
@@ -357,7 +367,7 @@ namespace BigQueryConnector
 
             if (storageObjects.Count == 0)
             {
-                QlikHelper.QlikException("No storage object was located, please check the configuration");
+                throw QlikHelper.QlikException("No storage object was located, please check the configuration");
             }
 
             return storageObjects;
@@ -517,7 +527,7 @@ namespace BigQueryConnector
             return Task.Run(() =>
             {
                 Dictionary<string, string> loadFiles = new Dictionary<string, string>();
-                using (StorageClient storageClient = StorageClient.Create(googleCrednetials))
+                using (StorageClient storageClient = GoogleHelper.CreateStorageClient(googleCrednetials))
                 {
                     foreach (Google.Apis.Storage.v1.Data.Object storageObject in storageObjects)
                     {

@@ -199,7 +199,7 @@ namespace BigQueryConnector {
                 // A lookup failure for an unknown name is reported in the message rather than
                 // thrown, so the tool gets a readable answer.
                 try {
-                     pValue = QlikHelper.GetMParameterValue(connection, parameterName);
+                     pValue = BigQueryConnectorHelper.GetMParameterValue(connection, parameterName);
                 }
                 catch {
                     QlikHelper.QlikError("Failed to find " + parameterName + " in connection");
@@ -214,7 +214,7 @@ namespace BigQueryConnector {
             string csvLoaderPath = QlikHelper.GetConnectorPath() + "/BigQueryCSVLoder.qvs";
             // This is read before the file check, so a missing parameter fails the request even
             // when the script exists.
-            string cachePath = QlikHelper.GetMParameterValue(connection, "qlikFolderConnection");
+            string cachePath = BigQueryConnectorHelper.GetMParameterValue(connection, "qlikFolderConnection");
             if (File.Exists(csvLoaderPath)) {
                 string text = File.ReadAllText(csvLoaderPath);
                 text = text.Replace("%%BigQueryCSVCache%%", cachePath);
