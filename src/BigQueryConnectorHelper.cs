@@ -76,7 +76,7 @@ namespace BigQueryConnector
         /// <returns></returns>
         public static Dictionary<string, string> GetOptionsFromQuery(string qlikQuery)
         {
-            string[] variables = qlikQuery.Split(new string[] { "PROJECT" }, StringSplitOptions.None)[1].Split(new string[] { "OPTIONS" }, StringSplitOptions.None);
+            string[] variables = qlikQuery.Split(new string[] { "PROJECT" }, StringSplitOptions.None).Last().Split(new string[] { "OPTIONS" }, StringSplitOptions.None);
             if (variables.Length > 1)
             {
                 Dictionary<string, string> query_options = new Dictionary<string, string>();

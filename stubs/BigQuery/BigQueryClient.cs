@@ -206,7 +206,7 @@ namespace Google.Cloud.BigQuery.V2
                 string bucket = path.Substring(0, path.IndexOf('/'));
                 string objectName = path.Substring(bucket.Length + 1).Replace("*", "000000000000");
                 List<TableFieldSchema> columns = Columns(tableReference);
-                List<object[]> rows = ReadRows(tableReference);
+                List<object[]> rows = ReadRows(tableReference, columns);
                 byte[] file = options != null && options.DestinationFormat == FileFormat.Avro
                     ? WriteAvro(columns, rows, options.Compression == CompressionType.Deflate)
                     : WriteCsv(columns, rows);
@@ -254,7 +254,10 @@ namespace Google.Cloud.BigQuery.V2
             return type.Contains("REAL") || type.Contains("FLOA") || type.Contains("DOUB") ? "FLOAT" : "STRING";
         }
 
-        private List<object[]> ReadRows(TableReference tableReference)
+        /// <summary>
+        /// Each value as its column's type: a long, a double or a string.
+        /// </summary>
+        private List<object[]> ReadRows(TableReference tableReference, List<TableFieldSchema> columns)
         {
             List<object[]> rows = new List<object[]>();
             using (SqliteCommand command = new SqliteCommand("SELECT * FROM " + Quote(Name(tableReference)), warehouse))
@@ -262,9 +265,10 @@ namespace Google.Cloud.BigQuery.V2
             {
                 while (reader.Read())
                 {
-                    object[] row = new object[reader.FieldCount];
-                    reader.GetValues(row);
-                    rows.Add(row.Select(value => value is DBNull ? null : value).ToArray());
+                    rows.Add(columns.Select((column, i) => reader.IsDBNull(i) ? null
+                        : column.Type == "INTEGER" ? reader.GetInt64(i)
+                        : column.Type == "FLOAT" ? (object)reader.GetDouble(i)
+                        : Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)).ToArray());
                 }
             }
             return rows;
@@ -323,10 +327,7 @@ namespace Google.Cloud.BigQuery.V2
                     GenericRecord record = new GenericRecord(schema);
                     for (int i = 0; i < columns.Count; i++)
                     {
-                        record.Add(columns[i].Name, row[i] == null ? null
-                            : columns[i].Type == "INTEGER" ? Convert.ToInt64(row[i], CultureInfo.InvariantCulture)
-                            : columns[i].Type == "FLOAT" ? (object)Convert.ToDouble(row[i], CultureInfo.InvariantCulture)
-                            : Convert.ToString(row[i], CultureInfo.InvariantCulture));
+                        record.Add(columns[i].Name, row[i]);
                     }
                     writer.Append(record);
                 }
