@@ -191,13 +191,14 @@ namespace BigQueryConnector
         /// <param name="downloadFileWaitLimit"></param>
         /// <param name="waitTimeCSVDownloadedCheck"></param>
         /// <returns></returns>
-        public static QvxTable AwaitFile(string awaitQuery, Dictionary<string, string> downloadFiles, int downloadFileWaitLimit , int waitTimeCSVDownloadedCheck)
+        public static QvxTable AwaitFile(string awaitQuery, IDictionary<string, string> downloadFiles, int downloadFileWaitLimit , int waitTimeCSVDownloadedCheck)
         {
             string awaitFilePath = GetQlikPathFromQuery(awaitQuery); 
             int downloadFileAwaitLimit = 0;
 
-
-            bool isDownloaded = CheckIfFileIsDownloaded(awaitFilePath);
+            // A Qlik path is checked at its server path from the download map, any other path as it is
+            string serverPath;
+            bool isDownloaded = CheckIfFileIsDownloaded(downloadFiles.TryGetValue(awaitFilePath, out serverPath) ? serverPath : awaitFilePath);
 
             while (!isDownloaded)
             {
@@ -207,10 +208,10 @@ namespace BigQueryConnector
                     throw QlikHelper.QlikException(String.Format("File {0} timedout after {1}", awaitFilePath, downloadFileAwaitLimit));
                 }
                 Thread.Sleep(waitTimeCSVDownloadedCheck); 
-                isDownloaded = CheckIfFileIsDownloaded(awaitFilePath);
+                isDownloaded = CheckIfFileIsDownloaded(downloadFiles.TryGetValue(awaitFilePath, out serverPath) ? serverPath : awaitFilePath);
             }
             QlikHelper.QlikDebug("Found File countinue load");
-            return QlikHelper.CreateSimpleTable("DownloadedCSVFiles", "Download Files Server Path", new string[] { awaitFilePath });
+            return QlikHelper.CreateSimpleTable("DownloadedCSVFiles", "Download Files Server Path", new string[] { serverPath ?? awaitFilePath });
         }
         /// <summary>
         /// Deletes a file from the server

@@ -115,28 +115,9 @@ namespace BigQueryConnector
             }
         }
 
-        public static List<StorageObject> GetObjects(GoogleCredential credential, string bucket)
-        {
-            using (StorageClient storageClient = CreateStorageClient(credential))
-            {
-                return storageClient.ListObjects(bucket).ToList();
-            }
-        }
-
         public static List<GoogleBucket> ToGoogleBuckets(List<Google.Apis.Storage.v1.Data.Bucket> buckets)
         {
             return buckets.Select(bucket => new GoogleBucket { Id = bucket.Id, Name = bucket.Name }).ToList();
-        }
-
-        /// <summary>
-        /// Downloads the object into the working folder under its file name.
-        /// </summary>
-        public static void DownloadObject(GoogleCredential credential, StorageObject storageObject)
-        {
-            using (StorageClient storageClient = CreateStorageClient(credential))
-            {
-                DownloadObject(GetFileFromStorageObject(storageObject), storageClient, storageObject);
-            }
         }
 
         /// <summary>

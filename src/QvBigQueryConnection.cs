@@ -49,12 +49,15 @@ namespace BigQueryConnector
         });
 
         /// <summary>
-        /// Static, so it is shared by every connection in the process. Each report replaces the
-        /// whole map of Qlik path to server path, and AWAIT queries read from this map.
+        /// Static, so it is shared by every connection in the process. Each report adds its files
+        /// to the map of Qlik path to server path, and AWAIT queries read from this map.
         /// </summary>
-        private static Dictionary<string, string> donwloadCSVFiles = new Dictionary<string, string>();
+        internal static ConcurrentDictionary<string, string> donwloadCSVFiles = new ConcurrentDictionary<string, string>();
         private Progress<Dictionary<string, string>> downloadProgressCSVHandler = new Progress<Dictionary<string, string>>(list => {
-            donwloadCSVFiles = list;
+            foreach (KeyValuePair<string, string> file in list)
+            {
+                donwloadCSVFiles[file.Key] = file.Value;
+            }
         });
         
         internal static String connectorType = "BigQuery";
@@ -88,12 +91,6 @@ namespace BigQueryConnector
         internal List<GoogleHelper.GoogleBucket> GetBuckets(string projectID)
         {
             List<Google.Apis.Storage.v1.Data.Bucket> buckets = GoogleHelper.GetBuckets(googleCrednetials, projectID);
-            List<Google.Apis.Storage.v1.Data.Object> objects = GoogleHelper.GetObjects(googleCrednetials, buckets[1].Id);
-
-            Google.Apis.Storage.v1.Data.Object objectFW =  objects[2];
-
-            QlikHelper.QlikLog("Downloading " + objectFW.Name);
-            GoogleHelper.DownloadObject(googleCrednetials, objectFW);
 
             return GoogleHelper.ToGoogleBuckets(buckets);
         }
@@ -427,11 +424,14 @@ namespace BigQueryConnector
             List<GoogleHelper.QvxFieldConfiguration> qvxConfiguration = GoogleHelper.GetFieldAvroObject(googleCrednetials, storageObjects.First());
 
             // Maximum number of Avro objects read at the same time. The parameter "maxTasks" is
-            // applied through TryParse.
+            // applied when it is a number.
             int maxTasks = 3; // Handle Avro objects in parallell using maximum maxTasks tasks at the same time
             try
             {
-                int.TryParse(BigQueryConnectorHelper.GetMParameterValue(this, "maxTasks"), out maxTasks);
+                if (!int.TryParse(BigQueryConnectorHelper.GetMParameterValue(this, "maxTasks"), out maxTasks))
+                {
+                    maxTasks = 3;
+                }
 
                 QlikHelper.QlikLog($"max tasks set to {maxTasks}");
             } catch 
@@ -517,7 +517,8 @@ namespace BigQueryConnector
             QlikHelper.QlikLog($"end date handler setup");
             // Started without awaiting, so the table returns at once. Progress is published
             // through downloadProgressCSVHandler into the shared map.
-            _ = BackgroudFileDownloader(storageObjects, downloadProgressCSVHandler, pathCacheFolder, uniqueID);
+            BackgroudFileDownloader(storageObjects, downloadProgressCSVHandler, pathCacheFolder, uniqueID)
+                .ContinueWith(download => QlikHelper.QlikError("Background Downloader failed: " + download.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
             return qvxTable;
         }
 
@@ -566,7 +567,7 @@ namespace BigQueryConnector
                         // part is downloaded once.
                         storageClient.DeleteObject(storageObject);
                         //Progress while downloading
-                        progress.Report(loadFiles);
+                        progress.Report(new Dictionary<string, string>(loadFiles));
                         string filesAdded = BigQueryConnectorHelper.CreateQlikPathForCSV(uniqueID, fileName);
                         string serverPathAdded = serverPath;
                         QlikHelper.QlikDebug($"updated progress with {filesAdded} and {serverPathAdded}, added {loadFiles.Count()} files");
@@ -662,15 +663,18 @@ namespace BigQueryConnector
         }
 
         /// <summary>
-        /// Reads an integer connection parameter. When reading the parameter throws, the given
-        /// default is returned.
+        /// Reads an integer connection parameter. When reading the parameter throws or its value is
+        /// not a number, the given default is returned.
         /// </summary>
         private static int GetConnectorSettingAsInt(QvBigQueryConnection qvBigQueryConnection, string parameterName, int defaultValue)
         {
             int parameterValue = defaultValue;
             try
             {
-                int.TryParse(BigQueryConnectorHelper.GetMParameterValue(qvBigQueryConnection, parameterName), out parameterValue);
+                if (!int.TryParse(BigQueryConnectorHelper.GetMParameterValue(qvBigQueryConnection, parameterName), out parameterValue))
+                {
+                    parameterValue = defaultValue;
+                }
 
                 QlikHelper.QlikLog($"{parameterName} set to {parameterValue}");
             }

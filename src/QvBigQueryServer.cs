@@ -37,7 +37,7 @@ namespace BigQueryConnector {
 
         /// <summary>
         /// Dispatches one request from the analytics tool by method name and always answers with a
-        /// JSON string; any exception is logged and turned into a fixed reply rather than rethrown.
+        /// JSON string; any exception is logged and turned into an error reply rather than rethrown.
         /// Missing userParameters entries throw IndexOutOfRange and land in that catch.
         /// </summary>
         public override string HandleJsonRequest(string method, string[] userParameters, QvxConnection qvxConnection) {
@@ -107,7 +107,7 @@ namespace BigQueryConnector {
                     innerException += ex.InnerException.Message;
                 }
                 QlikHelper.QlikError("Request error, exception: " + ex.Message + " Source " + ex.Source + " inner exception " + innerException + " Stacktrace " + ex.StackTrace);
-                return "{ \"qMessage\" = \"{\"id\": \"MeasureRoot\",\"type\": \"MeasureRoot\",\"name\": \"Measures\"}\" }";
+                return ToJson(new Message() { qMessage = "Request error: " + ex.Message, type = "Error" });
             }
         }
 

@@ -57,6 +57,8 @@ namespace BigQueryConnector.Tests
                 warehouse.Open();
                 Assert.Equal(0L, new SqliteCommand("SELECT count(*) FROM sqlite_master WHERE name LIKE '%Qlik_%'", warehouse).ExecuteScalar());
             }
+            QvxTable withoutMaxTasks = Connection("maxTasks", "all").ExecuteExtractQuery(StandIns.Query, null, QvBigQueryConnection.ConnectorMode.AVRO);
+            Assert.Equal(5, withoutMaxTasks.GetRows().Count());
         }
 
         [Fact]
@@ -73,7 +75,11 @@ namespace BigQueryConnector.Tests
             Assert.Equal("/" + queryUniqueID + "/" + fileName, row[table.Fields[1]]);
             Assert.StartsWith("Qlik_QlikBigQueryConName_", fileName);
 
-            Assert.Equal(serverPath, Single(BigQueryConnectorHelper.AwaitFile("SELECT AWAIT " + serverPath, null, 100, 50)));
+            QvxTable otherTable = Connection().ExecuteExtractQuery(StandIns.Query.Replace("invoice_no,", "invoice_no, 1 AS other,"), null, QvBigQueryConnection.ConnectorMode.CSV);
+            string otherQlikPath = (string)otherTable.GetRows().Single()[otherTable.Fields[1]];
+            Assert.Equal(serverPath, Single(BigQueryConnectorHelper.AwaitFile("SELECT AWAIT " + serverPath, QvBigQueryConnection.donwloadCSVFiles, 100, 50)));
+            Assert.Equal(standIns.CacheFolder + otherQlikPath, Single(BigQueryConnectorHelper.AwaitFile("SELECT AWAIT " + otherQlikPath, QvBigQueryConnection.donwloadCSVFiles, 100, 50)));
+            Assert.Equal(serverPath, Single(BigQueryConnectorHelper.AwaitFile("SELECT AWAIT " + row[table.Fields[1]], QvBigQueryConnection.donwloadCSVFiles, 100, 50)));
             string[] lines = File.ReadAllLines(serverPath);
             Assert.Equal(new[] { "invoice_no,quantity,unit_price", "536365,6,2.55" }, lines.Take(2));
             Assert.Equal(6, lines.Length);
@@ -102,6 +108,10 @@ namespace BigQueryConnector.Tests
             Assert.True(File.Exists(youngObject));
             Assert.True(File.Exists(otherUsersObject));
             Assert.False(File.Exists(oldFile));
+            Assert.True(File.Exists(youngFile));
+
+            Connection("deletePolicyInhours", "week", "bucketCleanup", "100", "localCleanup", "100").ExecuteExtractQuery(StandIns.Query.Replace("invoice_no,", "invoice_no, 2 AS other,"), null, QvBigQueryConnection.ConnectorMode.CSV);
+            Assert.True(File.Exists(youngObject));
             Assert.True(File.Exists(youngFile));
         }
 

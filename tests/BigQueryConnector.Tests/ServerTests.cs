@@ -13,8 +13,6 @@ namespace BigQueryConnector.Tests
     [Collection("stand-ins")]
     public class ServerTests
     {
-        private const string ErrorReply = "{ \"qMessage\" = \"{\"id\": \"MeasureRoot\",\"type\": \"MeasureRoot\",\"name\": \"Measures\"}\" }";
-
         private readonly StandIns standIns;
 
         public ServerTests(StandIns standIns)
@@ -107,16 +105,16 @@ namespace BigQueryConnector.Tests
         }
 
         [Fact]
-        public void Unknown_and_failing_requests_get_their_fixed_replies()
+        public void Unknown_and_failing_requests_get_their_replies()
         {
             Assert.Equal("{\"qMessage\":\"Unknown command\"}", Json("noSuchMethod"));
-            Assert.Equal(ErrorReply, Json("getDatasets"));
+            Assert.Equal("{\"qMessage\":\"Request error: Index was outside the bounds of the array.\",\"type\":\"Error\"}", Json("getDatasets"));
             Dictionary<string, string> withoutFolder = standIns.Parameters();
             withoutFolder.Remove("qlikFolderConnection");
-            Assert.Equal(ErrorReply, Json(withoutFolder, "getCSVLoderSript"));
+            Assert.Equal("{\"qMessage\":\"Request error: Could not get qlikFolderConnection, from Qlik\",\"type\":\"Error\"}", Json(withoutFolder, "getCSVLoderSript"));
             Dictionary<string, string> badKey = standIns.Parameters();
             badKey["password"] = "not a key";
-            Assert.Equal(ErrorReply, Json(badKey, "getProjects"));
+            Assert.StartsWith("{\"qMessage\":\"Request error: ", Json(badKey, "getProjects"));
         }
 
         [Fact]
