@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Google.Cloud.BigQuery.V2;
-using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.SqlServer.Server;
 using QlikView.Qvx.QvxLibrary;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Bigquery.v2.Data;

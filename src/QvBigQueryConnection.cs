@@ -6,18 +6,13 @@ using Google.Cloud.BigQuery.V2;
 using QlikView.Qvx.QvxLibrary;
 using Google.Apis.Auth.OAuth2;
 using System.Linq;
-using System.Reflection;
 using Google.Apis.Bigquery.v2.Data;
 using Google.Cloud.Storage.V1;
 using Google.Apis.Storage.v1.Data;
-using System.IO.Ports;
 using System.Threading.Tasks;
 using static BigQueryConnector.QvBigQueryServer;
-using Google.Apis.Util;
-using BigQueryConnector;
 using Newtonsoft.Json;
 using System.Threading;
-using System.Security.AccessControl;
 
 namespace BigQueryConnector
 {
