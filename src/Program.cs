@@ -92,7 +92,6 @@ namespace BigQueryConnector
                 foreach (var dataRow in dataRows)
                 {
                     countRows++;
-                    var table = dataRow.ToString();
                 }
             }
 
@@ -105,7 +104,6 @@ namespace BigQueryConnector
                 foreach (var dataRow in dataRows)
                 {
                     countRows++;
-                    var table = dataRow.ToString();
                 }
             }
 

@@ -563,9 +563,7 @@ namespace BigQueryConnector
                         storageClient.DeleteObject(storageObject);
                         //Progress while downloading
                         progress.Report(new Dictionary<string, string>(loadFiles));
-                        string filesAdded = BigQueryConnectorHelper.CreateQlikPathForCSV(uniqueID, fileName);
-                        string serverPathAdded = serverPath;
-                        QlikHelper.QlikDebug($"updated progress with {filesAdded} and {serverPathAdded}, added {loadFiles.Count()} files");
+                        QlikHelper.QlikDebug($"updated progress with {BigQueryConnectorHelper.CreateQlikPathForCSV(uniqueID, fileName)} and {serverPath}, added {loadFiles.Count()} files");
                     }
                 }
                 QlikHelper.QlikLog("Background Downloader completed");
@@ -639,14 +637,10 @@ namespace BigQueryConnector
         private static string GetServerCacheFolderPath(QvBigQueryConnection qvBigQueryConnection, ConnectorMode connectorMode)
         {
 
-            string serverCacheFolderPath = string.Empty;
             switch (connectorMode)
             {
                 case ConnectorMode.CSV:
-
-                    serverCacheFolderPath = BigQueryConnectorHelper.GetMParameterValue(qvBigQueryConnection, "serverCacheFolderPath");
-
-                    return serverCacheFolderPath;
+                    return BigQueryConnectorHelper.GetMParameterValue(qvBigQueryConnection, "serverCacheFolderPath");
                 case ConnectorMode.AVRO:
                     // The Avro mode streams rows and keeps no local cache folder.
                     return "";

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QlikView.Qvx.QvxLibrary;
-using Google.Apis.Auth.OAuth2;
 using System.Runtime.Serialization;
 using System.IO;
 
@@ -133,8 +132,7 @@ namespace BigQueryConnector {
         /// reused connection is answering.
         /// </summary>
         public QvDataContractResponse getInfo(QvBigQueryConnection connection) {
-            QvBigQueryConnection _conn = connection as QvBigQueryConnection;
-            return new Info() { qMessage = "Connector for Big Query. Created: " + _conn.createTime +" init: "+_conn.initTime };
+            return new Info() { qMessage = "Connector for Big Query. Created: " + connection.createTime +" init: "+connection.initTime };
         }
 
         [DataContract]
@@ -206,7 +204,7 @@ namespace BigQueryConnector {
                     pValue = "Not found, check name";
                 }
             }
-            return new Info() { qMessage = pValue }; ;
+            return new Info() { qMessage = pValue };
 
         }
 
@@ -309,8 +307,7 @@ namespace BigQueryConnector {
             if (connection.MParameters != null && connection.MParameters.TryGetValue("password", out password) &&
                     password.Length > 0 && connection.googleCrednetials == null) {
                 QlikHelper.QlikLog("Setting Google Credentials from Qlik");
-                GoogleCredential gc = GoogleHelper.GetCredentialFromJson(password);
-                connection.googleCrednetials = gc;
+                connection.googleCrednetials = GoogleHelper.GetCredentialFromJson(password);
                 QlikHelper.QlikLog("Google Credentials sat");
             }
             return connection;
