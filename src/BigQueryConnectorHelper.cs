@@ -26,17 +26,17 @@ namespace BigQueryConnector
         {
             try
             {
-                string[] variables = qlikQuery.Split(new string[] { "PROJECT" }, StringSplitOptions.None);
-                if (variables.Length != 2)
+                string[] projectParts = qlikQuery.Split(new string[] { "PROJECT" }, StringSplitOptions.None);
+                if (projectParts.Length != 2)
                 {
-                    throw QlikHelper.QlikException(string.Format("Failed to Parse query, missing keyword PROJECT. Found {0} expected 1", variables.Length - 1));
+                    throw QlikHelper.QlikException(string.Format("Failed to Parse query, missing keyword PROJECT. Found {0} expected 1", projectParts.Length - 1));
                 }
-                string[] variables2 = variables[0].Split(new string[] { "QUERY" }, StringSplitOptions.None);
-                if (variables2.Length != 2)
+                string[] queryParts = projectParts[0].Split(new string[] { "QUERY" }, StringSplitOptions.None);
+                if (queryParts.Length != 2)
                 {
-                    throw QlikHelper.QlikException(string.Format("Failed to Parse query, missing keyword QUERY. Found {0} expected 1", variables2.Length - 1));
+                    throw QlikHelper.QlikException(string.Format("Failed to Parse query, missing keyword QUERY. Found {0} expected 1", queryParts.Length - 1));
                 }
-                return variables2[1];
+                return queryParts[1];
             }
             catch (Exception ex)
             {
@@ -76,11 +76,11 @@ namespace BigQueryConnector
         /// <returns></returns>
         public static Dictionary<string, string> GetOptionsFromQuery(string qlikQuery)
         {
-            string[] variables = qlikQuery.Split(new string[] { "PROJECT" }, StringSplitOptions.None).Last().Split(new string[] { "OPTIONS" }, StringSplitOptions.None);
-            if (variables.Length > 1)
+            string[] optionsParts = qlikQuery.Split(new string[] { "PROJECT" }, StringSplitOptions.None).Last().Split(new string[] { "OPTIONS" }, StringSplitOptions.None);
+            if (optionsParts.Length > 1)
             {
                 Dictionary<string, string> query_options = new Dictionary<string, string>();
-                string[] options_split = variables[1].Trim().Split(new char[] { ',' });
+                string[] options_split = optionsParts[1].Trim().Split(new char[] { ',' });
 
                 foreach (string option in options_split)
                 {
@@ -101,7 +101,7 @@ namespace BigQueryConnector
         }
 
         /// <summary>
-        /// Returns the Server path that is stated in first argument of the await query 
+        /// Returns the Qlik path that is stated in first argument of the await query 
         /// <para>Examples: /1FD58EFACA8BD1C15FA645B75E8C3F7B/FaRR.csv  /826751EF33D93F7EAE19D6E9A8E50F5F/test7.parquet</para>
         /// </summary>
         /// <param name="qlikQuery"></param>
@@ -165,16 +165,16 @@ namespace BigQueryConnector
         public static void AwaitFileSlot(string serverPath, int filesSlotWaitLimit, int numberOfFileSlots, int waitTimeFileSlotCheck)
         {
             int numberOffiles = Directory.GetFiles(serverPath, "*.csv", System.IO.SearchOption.TopDirectoryOnly).Length;
-            int numberOffilesSlotWaitLimit = 0;
+            int fileSlotWaitCount = 0;
 
             while (numberOffiles >= numberOfFileSlots)
             {
-                numberOffilesSlotWaitLimit += 1;
+                fileSlotWaitCount += 1;
                 QlikHelper.QlikDebug(String.Format("Waiting for a free slot, Currently found {0} files, number of slots {1}", numberOffiles, numberOfFileSlots));
 
-                if (numberOffilesSlotWaitLimit > filesSlotWaitLimit)
+                if (fileSlotWaitCount > filesSlotWaitLimit)
                 {
-                    throw QlikHelper.QlikException(String.Format("Wait for file slot at path: {0} timedout after {1}", serverPath, numberOffilesSlotWaitLimit));
+                    throw QlikHelper.QlikException(String.Format("Wait for file slot at path: {0} timedout after {1}", serverPath, fileSlotWaitCount));
                 }
 
                 Thread.Sleep(waitTimeFileSlotCheck);
@@ -194,7 +194,7 @@ namespace BigQueryConnector
         public static QvxTable AwaitFile(string awaitQuery, IDictionary<string, string> downloadFiles, int downloadFileWaitLimit , int waitTimeCSVDownloadedCheck)
         {
             string awaitFilePath = GetQlikPathFromQuery(awaitQuery); 
-            int downloadFileAwaitLimit = 0;
+            int downloadFileWaitCount = 0;
 
             // A Qlik path is checked at its server path from the download map, any other path as it is
             string serverPath;
@@ -202,10 +202,10 @@ namespace BigQueryConnector
 
             while (!isDownloaded)
             {
-                downloadFileAwaitLimit += 1;
-                if (downloadFileAwaitLimit > downloadFileWaitLimit)
+                downloadFileWaitCount += 1;
+                if (downloadFileWaitCount > downloadFileWaitLimit)
                 {
-                    throw QlikHelper.QlikException(String.Format("File {0} timedout after {1}", awaitFilePath, downloadFileAwaitLimit));
+                    throw QlikHelper.QlikException(String.Format("File {0} timedout after {1}", awaitFilePath, downloadFileWaitCount));
                 }
                 Thread.Sleep(waitTimeCSVDownloadedCheck); 
                 isDownloaded = CheckIfFileIsDownloaded(downloadFiles.TryGetValue(awaitFilePath, out serverPath) ? serverPath : awaitFilePath);
@@ -233,8 +233,8 @@ namespace BigQueryConnector
         /// <returns></returns>
         public static QvxTable FinishLoad(QvBigQueryConnection qvBigQueryConnection, string finishQuery) 
         {
-            string magicFile = GetCachDirFromQuery(finishQuery);
-            string filePath = GetMParameterValue(qvBigQueryConnection, "serverCacheFolderPath") + "/" + magicFile;
+            string cacheDir = GetCachDirFromQuery(finishQuery);
+            string filePath = GetMParameterValue(qvBigQueryConnection, "serverCacheFolderPath") + "/" + cacheDir;
            
             try
             {

@@ -126,7 +126,7 @@ namespace BigQueryConnector
                     {"cacheBucket","cache_data_bucket"},
                     {"project","demo-cache"},
                     {"userID","QlikBigQueryConName"},
-                    {"conenctorMode","csvLoader" },
+                    {"connectorMode","csvLoader" },
                     {"serverCacheFolderPath","C:\\Users\\developer\\Documents\\BigQuery Test Data\\" },
                     {"qlikFolderConnection","BigQuery CSV Cache" },
 

@@ -226,11 +226,11 @@ namespace BigQueryConnector
 
             Dictionary<string, string> qlikQueryOptions = BigQueryConnectorHelper.GetOptionsFromQuery(qlikQuery);
 
-            // queryID depends only on the query text, while queryId adds a timestamp. The CSV
-            // folder uses queryID and the bucket prefix uses queryId. For example,
+            // uniqueID depends only on the query text, while queryId adds a timestamp. The CSV
+            // folder uses uniqueID and the bucket prefix uses queryId. For example,
             // 20190621_110703_<id> gives the prefix Qlik/<userID>/20190621_110703_<id>.
-            string queryID = BigQueryConnectorHelper.CreateUniqueID(qlikQuery);
-            string queryId = System.DateTime.Now.ToString("yyyyMMdd_hhmmss") +"_" + queryID;
+            string uniqueID = BigQueryConnectorHelper.CreateUniqueID(qlikQuery);
+            string queryId = System.DateTime.Now.ToString("yyyyMMdd_hhmmss") +"_" + uniqueID;
 
             string prefix = "Qlik/" + connectorName + "/" + queryId;
             // Housekeeping runs before the export, so files from the current query are not yet
@@ -249,7 +249,7 @@ namespace BigQueryConnector
             {
                 // The CSV table is returned while files are still downloading in the background.
                 // Load scripts use AWAIT to wait for each file.
-                return GetFilesFromCloudStorage(storageObjects, queryID, GetServerCacheFolderPath(this, connectorMode));
+                return GetFilesFromCloudStorage(storageObjects, uniqueID, GetServerCacheFolderPath(this, connectorMode));
             }
             else
             {
@@ -377,12 +377,12 @@ namespace BigQueryConnector
             // bucket cleanup
             if (connectorMode == ConnectorMode.CSV || connectorMode == ConnectorMode.AVRO)
             { 
-                int hourLimit = GetConnectorSettingAsInt(this, "bucketCleanup", 0);
+                int cleanupPercent = GetConnectorSettingAsInt(this, "bucketCleanup", 0);
 
                 // Random.Next(1, 100) returns 1 to 99. With "bucketCleanup" set to 90, cleanup
                 // runs on a roll of 1 to 89, which is 89 of 99 calls. A value of 0 or 1 never
                 // triggers it.
-                if (bigQueryCleanupChance.Next(1, 100) < hourLimit)
+                if (bigQueryCleanupChance.Next(1, 100) < cleanupPercent)
                 {
                     GoogleHelper.CleanCacheBucket(creadentials, cacheBucket, basePath,connectorName,deletePolicyInHours);
                 }
@@ -395,11 +395,11 @@ namespace BigQueryConnector
             // local disk cleup
             if (connectorMode == ConnectorMode.CSV)
             {
-                int  hourLimit = GetConnectorSettingAsInt(this, "localCleanup", 0);
+                int  cleanupPercent = GetConnectorSettingAsInt(this, "localCleanup", 0);
 
                 // Second roll on the same Random, independent of the bucket roll above, with the
                 // same range rule.
-                if (bigQueryCleanupChance.Next(1, 100) < hourLimit)
+                if (bigQueryCleanupChance.Next(1, 100) < cleanupPercent)
                 {
                     GoogleHelper.CleanLocalCache(serverCacheFolderPath, deletePolicyInHours);
                 }
